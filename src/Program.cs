@@ -98,7 +98,7 @@ namespace MiteVik
             Guid guid = Guid.Empty;
             bool result = false;
 
-            IniFile ini = new IniFile(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName) + @"\MiteVik.ini");
+            IniFile ini = new IniFile(Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "MiteVik.ini"));
 
             // When a key is missing, its default is written back so the INI file shows every
             // setting after the first run.
@@ -150,7 +150,7 @@ namespace MiteVik
                     {
                         // The hardware ID property is a list of UTF-16 strings, so Contains
                         // searches every ID at once. It is lowercased so the match ignores case.
-                        String devName = GetStringPropertyForDevice(hDeviceInfo, devInfo, 1 /* SPDRP_HARDWAREID */ ).ToLower();
+                        String devName = GetStringPropertyForDevice(hDeviceInfo, devInfo, 1 /* SPDRP_HARDWAREID */ )?.ToLower() ?? "";
                         if (devName.Contains("usb") && devName.Contains("vid_1519"))
                         {
                             result = true;
@@ -292,8 +292,7 @@ namespace MiteVik
                 byte[] data = new byte[sizeRequired];
                 Marshal.Copy(buffer, data, 0, (int)sizeRequired);
                 int lasterror = Marshal.GetLastWin32Error();
-                // ERROR_INVALID_DATA makes this return null, and the caller then calls ToLower on
-                // that result.
+                // ERROR_INVALID_DATA makes this return null, which the caller takes as no match.
                 if (lasterror == ERROR_INVALID_DATA)
                     return null;    // INVALID_DATA is returned if this property is not supported
                 CheckError("SetupDiGetDeviceProperty", lasterror);
