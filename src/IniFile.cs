@@ -68,19 +68,19 @@ namespace MiteVik
         /// </summary>
         private static int Find(List<string> lines, string key, string section, out int end)
         {
-            string current = null;
+            bool inSection = false;
             end = -1;
             for (int i = 0; i < lines.Count; i++)
             {
                 string line = lines[i].Trim();
                 if (line.StartsWith("[") && line.EndsWith("]"))
                 {
-                    current = line.Substring(1, line.Length - 2).Trim();
-                    if (String.Equals(current, section, StringComparison.OrdinalIgnoreCase))
+                    inSection = String.Equals(line.Substring(1, line.Length - 2).Trim(), section, StringComparison.OrdinalIgnoreCase);
+                    if (inSection)
                         end = i + 1;
                     continue;
                 }
-                if (!String.Equals(current, section, StringComparison.OrdinalIgnoreCase) || line.Length == 0)
+                if (!inSection || line.Length == 0)
                     continue;
                 end = i + 1;
                 int equals = line.IndexOf('=');
