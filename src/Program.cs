@@ -45,6 +45,7 @@ namespace MiteVik
         private const uint DIGCF_DEVICEINTERFACE = 0x00000010;
 
         private const uint ERROR_INVALID_DATA = 13;
+        private const uint ERROR_INSUFFICIENT_BUFFER = 122;
         private const uint ERROR_NO_MORE_ITEMS = 259;
         private const uint ERROR_ELEMENT_NOT_FOUND = 1168;
 
@@ -281,13 +282,20 @@ namespace MiteVik
             try
             {
                 uint sizeRequired, dataType;
-                // The property is read into a fixed 512-byte buffer. Only sizeRequired bytes are
-                // copied back and decoded as UTF-16.
+                // The property is read into a 512-byte buffer, and read again into one of
+                // sizeRequired bytes when it needs more. Only sizeRequired bytes are copied back
+                // and decoded as UTF-16.
                 uint bufferSize = 512;
                 buffer = Marshal.AllocHGlobal((int)bufferSize);
                 sizeRequired = 0;
-                SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out dataType, buffer,
-                    bufferSize, ref sizeRequired);
+                if (!SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out dataType, buffer,
+                    bufferSize, ref sizeRequired) && Marshal.GetLastWin32Error() == ERROR_INSUFFICIENT_BUFFER)
+                {
+                    bufferSize = sizeRequired;
+                    buffer = Marshal.ReAllocHGlobal(buffer, (IntPtr)bufferSize);
+                    SetupDiGetDeviceRegistryPropertyW(info, ref devdata, propId, out dataType, buffer,
+                        bufferSize, ref sizeRequired);
+                }
 
                 byte[] data = new byte[sizeRequired];
                 Marshal.Copy(buffer, data, 0, (int)sizeRequired);

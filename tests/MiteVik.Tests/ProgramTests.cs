@@ -70,6 +70,11 @@ namespace MiteVik.Tests
             Assert.Equal(0, run.code);
             Assert.True(run.took >= TimeSpan.FromSeconds(1));
             Assert.Equal("on\noff\non\n", File.ReadAllText(Path.Combine(dir, "radio")));
+
+            // A modem whose hardware IDs need more than 512 bytes.
+            run = Run(Net + @" USB\VID_1519&PID_0443&REV_0300&MI_00 USB\VID_1519&PID_0443&REV_0300&MI_01 USB\VID_1519&PID_0443&REV_0300&MI_02 USB\VID_1519&PID_0443&REV_0300&MI_03 USB\VID_1519&PID_0443&REV_0300&MI_04 USB\VID_1519&PID_0443&REV_0300&MI_05 USB\VID_1519&PID_0443&REV_0300&MI_06" + "\n", "on\n");
+            Assert.Equal(0, run.code);
+            Assert.Equal("on\noff\non\n", File.ReadAllText(Path.Combine(dir, "radio")));
         }
 
         [Fact]
