@@ -232,10 +232,8 @@ namespace MiteVik
         static int Cellular_On()
         {
             uint requestID = 0;
-            int cur_state;
-            cur_state = MbRadioState();
 
-            if (cur_state == 2)
+            if (MbRadioState() == (int)Global.DeviceState.error)
                 return ((int)Global.DeviceState.error);
 
             mbnRadio.SetSoftwareRadioState(MbnApi.MBN_RADIO.MBN_RADIO_ON, out requestID);
@@ -248,10 +246,8 @@ namespace MiteVik
         static int Cellular_Off()
         {
             uint requestID = 0;
-            int cur_state;
-            cur_state = MbRadioState();
 
-            if (cur_state == 2)
+            if (MbRadioState() == (int)Global.DeviceState.error)
                 return ((int)Global.DeviceState.error);
 
             mbnRadio.SetSoftwareRadioState(MbnApi.MBN_RADIO.MBN_RADIO_OFF, out requestID);
