@@ -178,9 +178,9 @@ namespace MiteVik
                 {
                     state = Cellular_Off();
                     reset++;
-                    if (state == 2)
+                    if (state == (int)Global.DeviceState.error)
                         Thread.Sleep(1000);
-                } while (state == 2 && reset <= 10);
+                } while (state == (int)Global.DeviceState.error && reset <= 10);
                 // The counter is reset so the power-on loop gets its own 11 attempts.
                 state = 0;
                 reset = 0;
@@ -193,11 +193,11 @@ namespace MiteVik
                 {
                     state = Cellular_On();
                     reset++;
-                    if (state == 2)
+                    if (state == (int)Global.DeviceState.error)
                     {
                         Thread.Sleep(1000);
                     }
-                } while (state == 2 && reset <= 10);
+                } while (state == (int)Global.DeviceState.error && reset <= 10);
             }
         }
 
