@@ -94,8 +94,8 @@ namespace MiteVik
         {
             int state;
             int reset = 0;
-            int sdl = 0;
-            int dl = 5;
+            int startDelay = 0;
+            int onOffDelay = 5;
             Guid guid = Guid.Empty;
             bool result = false;
 
@@ -105,24 +105,24 @@ namespace MiteVik
             // setting after the first run.
             if (!ini.KeyExists("StartDelay", "Setting"))
             {
-                ini.Write("StartDelay", sdl.ToString(), "Setting");
+                ini.Write("StartDelay", startDelay.ToString(), "Setting");
             }
             else
             {
-                sdl = Convert.ToInt32(ini.Read("StartDelay", "Setting"));
+                startDelay = Convert.ToInt32(ini.Read("StartDelay", "Setting"));
             }
             
             if (!ini.KeyExists("OnOffDelay", "Setting"))
             {
-                ini.Write("OnOffDelay", dl.ToString(), "Setting");
+                ini.Write("OnOffDelay", onOffDelay.ToString(), "Setting");
             }
             else
             {
-                dl = Convert.ToInt32(ini.Read("OnOffDelay", "Setting"));
+                onOffDelay = Convert.ToInt32(ini.Read("OnOffDelay", "Setting"));
             }
 
             // StartDelay is in seconds. The default of 0 means no wait.
-            Thread.Sleep(sdl * 1000);
+            Thread.Sleep(startDelay * 1000);
 
             SP_DEVINFO_DATA devInfo;
             IntPtr hDeviceInfo = IntPtr.Zero;
@@ -187,7 +187,7 @@ namespace MiteVik
 
                 // OnOffDelay is in seconds. The default of 5 gives a 5000 ms pause between
                 // switching the radio off and switching it back on.
-                Thread.Sleep(dl * 1000);
+                Thread.Sleep(onOffDelay * 1000);
 
                 do
                 {
