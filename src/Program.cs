@@ -151,8 +151,8 @@ namespace MiteVik
                     {
                         // The hardware ID property is a list of UTF-16 strings, so Contains
                         // searches every ID at once. It is lowercased so the match ignores case.
-                        String devName = GetStringPropertyForDevice(hDeviceInfo, devInfo, 1 /* SPDRP_HARDWAREID */ )?.ToLower() ?? "";
-                        if (devName.Contains("usb") && devName.Contains("vid_1519"))
+                        String hardwareIds = GetStringPropertyForDevice(hDeviceInfo, devInfo, 1 /* SPDRP_HARDWAREID */ )?.ToLower() ?? "";
+                        if (hardwareIds.Contains("usb") && hardwareIds.Contains("vid_1519"))
                         {
                             result = true;
                             break;
